@@ -7,7 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using System.Text.RegularExpressions;
-using Microsoft.Windows.Shell;
+using System.Windows.Shell;
 using ICSharpCode.SharpZipLib.Zip;
 using System.ComponentModel;
 using Amib.Threading;

@@ -337,6 +337,18 @@ namespace ConfigTuner.Properties {
             }
         }
         
+        public static string Message {
+            get {
+                return ResourceManager.GetString("Message", resourceCulture);
+            }
+        }
+        
+        public static string Message_en {
+            get {
+                return ResourceManager.GetString("Message_en", resourceCulture);
+            }
+        }
+        
         public static string TextureCleanup {
             get {
                 return ResourceManager.GetString("TextureCleanup", resourceCulture);
@@ -442,6 +454,18 @@ namespace ConfigTuner.Properties {
         public static string ThisVersion_en {
             get {
                 return ResourceManager.GetString("ThisVersion_en", resourceCulture);
+            }
+        }
+        
+        public static string UnableToOpen {
+            get {
+                return ResourceManager.GetString("UnableToOpen", resourceCulture);
+            }
+        }
+        
+        public static string UnableToOpen_en {
+            get {
+                return ResourceManager.GetString("UnableToOpen_en", resourceCulture);
             }
         }
     }
