@@ -42,6 +42,7 @@ namespace ConfigTuner
             chkDetails.IsChecked = Details.GetState(App.graphicsSettings);
             chkDecals.IsChecked = Decals.GetState(App.engineConfig);
             chkParticles.IsChecked = Particles.GetState(App.engineConfig);
+            Textures.GetState();
 
             (lblDownload.Inlines.FirstOrDefault() as Run).Text = App.Loc("lblDownload");
         }

@@ -419,6 +419,8 @@ namespace ConfigTuner
     
     private static void Worker_GetStateCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
+      if ((int)e.Result > 0)
+        Ui.MWindow.cbRatio.SelectedIndex = (int)e.Result - 1;
     }
 
     public static void GetState()
