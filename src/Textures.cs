@@ -361,7 +361,7 @@ namespace ConfigTuner
       Ui.MWindow.btnStop.Visibility = System.Windows.Visibility.Collapsed;
       Ui.MWindow.btnCleanup.Visibility = System.Windows.Visibility.Visible;
       Ui.MWindow.btnCompress.Visibility = System.Windows.Visibility.Visible;
-      Ui.MWindow.lblProgress.Content = _isCanceled ? App.Loc(_isCleanup ? "cleanupInterrupted" : "textureInterrupted") : App.Loc("textureCompleted");
+      Ui.MWindow.lblProgress.Content = e.Error != null ? App.Loc("Error") + ": " + e.Error.Message : _isCanceled ? App.Loc(_isCleanup ? "cleanupInterrupted" : "textureInterrupted") : App.Loc("textureCompleted");
       Ui.MWindow.TaskBarItemInfo.ProgressState = TaskbarItemProgressState.None;
       Ui.MWindow.TaskBarItemInfo.ProgressValue = 0.0;
       Ui.Enable();
