@@ -91,6 +91,7 @@ namespace ConfigTuner
 
     private static List<string> atlases;
     private static List<string> _packages;
+    private static List<ZipFile> _openPackages;
 
     #region Log Utils
     private static void LogWrite(string message)
@@ -160,12 +161,14 @@ namespace ConfigTuner
       {
         ZipFile zipFile = new ZipFile(pkgFile);
         GetAtlases(zipFile);
+        zipFile.Close();
       }
       foreach (var pkgFile in _packages)
       {
         ZipFile zipFile = new ZipFile(pkgFile);
         IEnumerable<ZipEntry> zipEntries = GetTextureList(zipFile);
         _textureCount += zipEntries.Count();
+        zipFile.Close();
       }
     }
 
@@ -256,6 +259,7 @@ namespace ConfigTuner
           }
           File.Delete(TempFolder + "\\" + tempFilename);
         }
+        p.Dispose();
       }
       else
       {
@@ -280,9 +284,11 @@ namespace ConfigTuner
       _isCanceled = false;
       // One worker per logical processor, at least one.
       STP.MaxThreads = (Environment.ProcessorCount < 2 ? 1 : Environment.ProcessorCount);
+      _openPackages = new List<ZipFile>();
       foreach (var pkgFile in _packages)
       {
         ZipFile zipFile = new ZipFile(pkgFile);
+        _openPackages.Add(zipFile);
         IEnumerable<ZipEntry> zipEntries = GetTextureList(zipFile);
         foreach (ZipEntry entry in zipEntries)
         {
@@ -338,12 +344,14 @@ namespace ConfigTuner
     {
       Prepare();
       ProcessTextures(e);
-      // Queueing returns immediately, so the worker polls until the pool drains before deleting
-      // the temp folder.
+      // Queueing returns immediately, so the worker polls until the pool drains before closing
+      // the packages and deleting the temp folder.
       while (!STP.IsIdle)
       {
         Thread.Sleep(100);
       }
+      foreach (var zipFile in _openPackages)
+        zipFile.Close();
       Cleanup();
 
       Utils.EnsureEngineConfig();
