@@ -183,7 +183,7 @@ namespace ConfigTuner
       Directory.Delete(TempFolder);
     }
 
-    private static void WrapperPst(object pTaskInfo)
+    private static void ProcessQueuedTexture(object pTaskInfo)
     {
       if (!(pTaskInfo is TaskInfo))
         return;
@@ -211,10 +211,10 @@ namespace ConfigTuner
 
         // OnlyList patterns are used here as plain prefixes, unlike the regex match in
         // GetTextureList.
-        double[] scalesToRemove =
+        double[] onlyListScales =
           OnlyList.Where(x => zipentry.Name.ToLower().StartsWith(x.Pattern)).Select(x => x.Scale).ToArray();
-        if (scalesToRemove.Length > 0)
-          scaleLocal = scalesToRemove.Last();
+        if (onlyListScales.Length > 0)
+          scaleLocal = onlyListScales.Last();
 
         var scaleMatched = Scales.Where(x => Regex.IsMatch(zipentry.Name, x.Pattern, RegexOptions.IgnoreCase)).LastOrDefault();
         if (scaleMatched != null)
@@ -292,7 +292,7 @@ namespace ConfigTuner
         IEnumerable<ZipEntry> zipEntries = GetTextureList(zipFile);
         foreach (ZipEntry entry in zipEntries)
         {
-          STP.QueueWorkItem<TaskInfo>(WrapperPst, new TaskInfo { File = zipFile, Entry = entry }, Amib.Threading.WorkItemPriority.Normal);
+          STP.QueueWorkItem<TaskInfo>(ProcessQueuedTexture, new TaskInfo { File = zipFile, Entry = entry }, Amib.Threading.WorkItemPriority.Normal);
         }
       }
     }
@@ -433,10 +433,10 @@ namespace ConfigTuner
 
     public static void GetState()
     {
-      var _workerGetState = new BackgroundWorker();
-      _workerGetState.DoWork += Worker_GetState;
-      _workerGetState.RunWorkerCompleted += Worker_GetStateCompleted;
-      _workerGetState.RunWorkerAsync();
+      var workerGetState = new BackgroundWorker();
+      workerGetState.DoWork += Worker_GetState;
+      workerGetState.RunWorkerCompleted += Worker_GetStateCompleted;
+      workerGetState.RunWorkerAsync();
     }
   }
 }
