@@ -124,8 +124,7 @@ namespace ConfigTuner
       {
         // Textures referenced by atlases are excluded later, because GetTextureList drops any
         // entry whose name contains one of these paths.
-        MatchCollection mc = Regex.Matches(Encoding.Default.GetString(Utils.ExtractToMemory(zipFile, entry)), @"(content/[\w_/]+).png");
-        foreach (Match m in mc)
+        foreach (Match m in Regex.Matches(Encoding.Default.GetString(Utils.ExtractToMemory(zipFile, entry)), @"(content/[\w_/]+).png"))
         {
           atlases.Add(m.Groups[1].Value);
         }
@@ -166,8 +165,7 @@ namespace ConfigTuner
       foreach (var pkgFile in _packages)
       {
         ZipFile zipFile = new ZipFile(pkgFile);
-        IEnumerable<ZipEntry> zipEntries = GetTextureList(zipFile);
-        _textureCount += zipEntries.Count();
+        _textureCount += GetTextureList(zipFile).Count();
         zipFile.Close();
       }
     }
@@ -185,9 +183,8 @@ namespace ConfigTuner
 
     private static void ProcessQueuedTexture(object pTaskInfo)
     {
-      if (!(pTaskInfo is TaskInfo))
+      if (!(pTaskInfo is TaskInfo singleFileTask))
         return;
-      var singleFileTask = pTaskInfo as TaskInfo;
       // Items still queued after cancel are dequeued but skipped, so they are not counted.
       if (!_isCanceled)
         ProcessSingleTexture(singleFileTask.File, singleFileTask.Entry);
@@ -196,8 +193,7 @@ namespace ConfigTuner
     private static void ProcessSingleTexture(ZipFile zipfile, ZipEntry zipentry)
     {
       Process p;
-      string tempFilename = Path.ChangeExtension(Path.GetRandomFileName(), "dds");
-      string tempFile = TempFolder + "\\" + tempFilename;
+      string tempFile = TempFolder + "\\" + Path.ChangeExtension(Path.GetRandomFileName(), "dds");
       string filename = (App.CurrentFolder + @"\res_mods\" + App.fullVersion + @"\" + zipentry.Name).Replace('/', '\\');
 
       if (!_isCleanup)
@@ -257,7 +253,7 @@ namespace ConfigTuner
             Utils.DeleteEmptyTree(Path.GetDirectoryName(filename),
               App.CurrentFolder + @"\res_mods\" + App.fullVersion);
           }
-          File.Delete(TempFolder + "\\" + tempFilename);
+          File.Delete(tempFile);
         }
         p.Dispose();
       }
@@ -276,7 +272,7 @@ namespace ConfigTuner
       lock (typeof(App))
         _currentFile++;
       if (!_isCanceled)
-        _worker.ReportProgress((int)((double)_currentFile / (double)_textureCount * 100000));
+        _worker.ReportProgress((int)((double)_currentFile / _textureCount * 100000));
     }
     private static void ProcessTextures(DoWorkEventArgs e)
     {
@@ -289,10 +285,9 @@ namespace ConfigTuner
       {
         ZipFile zipFile = new ZipFile(pkgFile);
         _openPackages.Add(zipFile);
-        IEnumerable<ZipEntry> zipEntries = GetTextureList(zipFile);
-        foreach (ZipEntry entry in zipEntries)
+        foreach (ZipEntry entry in GetTextureList(zipFile))
         {
-          STP.QueueWorkItem<TaskInfo>(ProcessQueuedTexture, new TaskInfo { File = zipFile, Entry = entry }, Amib.Threading.WorkItemPriority.Normal);
+          STP.QueueWorkItem<TaskInfo>(ProcessQueuedTexture, new TaskInfo { File = zipFile, Entry = entry }, WorkItemPriority.Normal);
         }
       }
     }
